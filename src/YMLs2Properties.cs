@@ -39,7 +39,7 @@ namespace stellarisYml2Properties
                 {
                     Console.WriteLine("게임이 설치된 폴더에서 실행하여 주세요.");
                 }
-                StreamReader src = new StreamReader(@"localisation\" + Path.GetFileNameWithoutExtension(str).Replace("_ko", "") + ".yml"); //원본                
+                StreamReader src = new StreamReader(Path.Combine("localisation", Path.GetFileNameWithoutExtension(str).Replace("_ko", "") + ".yml")); //원본                
 
                 Dictionary<string, string> dic = new Dictionary<string, string>();
                 foreach (var item in srReead.ReadToEnd().Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
@@ -81,7 +81,7 @@ namespace stellarisYml2Properties
                 string[] srcStream = src.ReadToEnd().Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
                 src.Close();
 
-                StreamWriter write = new StreamWriter(@"localisation\" + Path.GetFileNameWithoutExtension(str).Replace("_ko", "") + ".yml", false); //최종본
+                StreamWriter write = new StreamWriter(Path.Combine("localisation", Path.GetFileNameWithoutExtension(str).Replace("_ko", "") + ".yml"), false); //최종본
                 write.Write(Encoding.UTF8.GetChars(new byte[] { 0xEF, 0xBB, 0xBF })); //문서 가장 첫 글자 인코딩방식 UTF-8 변경
 
                 foreach (var item in srcStream)
