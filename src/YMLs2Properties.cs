@@ -11,6 +11,11 @@ namespace stellarisYml2Properties
     {        
         static void Main(string[] args)
         {
+            if (args.Length > 0)
+            {
+                Yml2Properties(args);
+                return;
+            }
             DirectoryInfo Direc = new DirectoryInfo(@"KoreanFromServer");
             if (!Direc.Exists)
             { 

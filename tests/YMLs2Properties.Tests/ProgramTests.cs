@@ -97,5 +97,28 @@ namespace stellarisYml2Properties.Tests
             Assert.Equal("l_english:\n A:0 \"Alpha\"\n", Read("localisation/one_l_english.yml"));
             Assert.Single(Directory.GetFileSystemEntries(dir));
         }
+
+        [Fact]
+        public void YmlFilesGivenAsArgumentsBecomeProperties()
+        {
+            Write("one_l_english.yml", "\uFEFFl_english:\n # comment\n A:0 \"Alpha [x]\" # note [y]\n B:1 \"Beta\"\n");
+            Write("two_l_english.yml", "l_english:\n C:0 \"Gamma\"\n");
+
+            Assert.Equal(0, Run("one_l_english.yml", "two_l_english.yml").Item1);
+
+            Assert.Equal("A코0=Alpha {x}\nB코1=Beta\n", Read("one_l_english.properties"));
+            Assert.Equal("C코0=Gamma\n", Read("two_l_english.properties"));
+        }
+
+        [Fact]
+        public void YmlLineWithoutQuoteEndsTheRun()
+        {
+            Write("one_l_english.yml", "l_english:\n NOQ:0 text\n");
+
+            (int code, string output) = Run("one_l_english.yml");
+
+            Assert.NotEqual(0, code);
+            Assert.Contains(" NOQ:0 text", output);
+        }
     }
 }
