@@ -62,7 +62,7 @@ namespace stellarisYml2Properties
                                 .Replace("\\\\", "\\")
                                 .Replace('{', '[')
                                 .Replace('}', ']');
-                    if (val.Length > 0)
+                    if (val.Length > 1)
                     {
                         if (val[0] != '"' && val[1] != '"')
                             val = '"' + val;
@@ -76,10 +76,13 @@ namespace stellarisYml2Properties
                     if (val.Contains("\"\""))
                         val = val.Replace("\"\"", "\"");
 
+                    if (val == "=") //빈 번역
+                        val = "\"\"";
+
                     string value = " " + key + " " + val;
                     value = value.Replace("  \"", " \"");
 
-                    dic.Add(key, value);
+                    dic[key] = value; //같은 키가 다시 나오면 뒤의 번역을 쓴다
                 }
                 srReead.Close();
 

@@ -52,14 +52,14 @@ namespace stellarisYml2Properties.Tests
         [Fact]
         public void MergeReplacesTranslatedKeysAndKeepsTheRest()
         {
-            Write("localisation/one_l_english.yml", "l_english:\n # comment\n A:0 \"Alpha [x]\"\n B:0 \"Beta\"\n C:0 \"Gamma\"\n");
-            Write("KoreanFromServer/one_l_english_ko.properties", "A코0=알\\! a\\:b c\\=d e\\ f \\#g h\\\\i {x}\nB코0=베타\n");
+            Write("localisation/one_l_english.yml", "l_english:\n # comment\n A:0 \"Alpha [x]\"\n B:0 \"Beta\"\n C:0 \"Gamma\"\n D:0 \"Delta\"\n");
+            Write("KoreanFromServer/one_l_english_ko.properties", "A코0=알\\! a\\:b c\\=d e\\ f \\#g h\\\\i {x}\nB코0=비\nB코0=베타\nD코0=\n");
 
             Assert.Equal(0, Run().Item1);
 
             byte[] bytes = File.ReadAllBytes(Path.Combine(dir, "localisation/one_l_english.yml"));
             Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, bytes[..3]);
-            Assert.Equal("\uFEFFl_english:\n # comment\n A:0 \"알! a:b c=d e f #g h\\i [x]\"\n B:0 \"베타\"\n C:0 \"Gamma\"\n",
+            Assert.Equal("\uFEFFl_english:\n # comment\n A:0 \"알! a:b c=d e f #g h\\i [x]\"\n B:0 \"베타\"\n C:0 \"Gamma\"\n D:0 \"\"\n",
                 Encoding.UTF8.GetString(bytes));
             Assert.False(File.Exists(Path.Combine(dir, "Error.txt")));
         }
