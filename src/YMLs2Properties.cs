@@ -37,7 +37,7 @@ namespace stellarisYml2Properties
         {
             foreach (string str in args)
             {
-                StreamReader srReead = new StreamReader(str, Encoding.UTF8); //번역본          
+                StreamReader srRead = new StreamReader(str, Encoding.UTF8); //번역본          
                 
                 DirectoryInfo Direc = new DirectoryInfo(@"localisation");
                 if (!Direc.Exists)
@@ -47,7 +47,7 @@ namespace stellarisYml2Properties
                 StreamReader src = new StreamReader(Path.Combine("localisation", Path.GetFileNameWithoutExtension(str).Replace("_ko", "") + ".yml")); //원본                
 
                 Dictionary<string, string> dic = new Dictionary<string, string>();
-                foreach (var item in srReead.ReadToEnd().Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+                foreach (var item in srRead.ReadToEnd().Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     string line = item.Replace('ʺ', '"');
                     string key = line.Substring(0, line.IndexOf('=')).Replace('코', ':');
@@ -84,7 +84,7 @@ namespace stellarisYml2Properties
 
                     dic[key] = value; //같은 키가 다시 나오면 뒤의 번역을 쓴다
                 }
-                srReead.Close();
+                srRead.Close();
 
                 string[] srcStream = src.ReadToEnd().Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
                 src.Close();
@@ -172,10 +172,10 @@ namespace stellarisYml2Properties
         {
             foreach (string str in args)
             {
-                StreamReader srReead = new StreamReader(str, Encoding.UTF8);
+                StreamReader srRead = new StreamReader(str, Encoding.UTF8);
 
                 StreamWriter write = new StreamWriter(Path.GetFileNameWithoutExtension(str) + ".properties", false);
-                foreach (var item in srReead.ReadToEnd().Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+                foreach (var item in srRead.ReadToEnd().Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     string line = "";
                     MatchCollection quota = Regex.Matches(item, "\\\"");
@@ -246,7 +246,7 @@ namespace stellarisYml2Properties
 
                     }
                 }
-                srReead.Close();
+                srRead.Close();
                 write.Close();
             }
         }
