@@ -86,13 +86,13 @@ namespace stellarisYml2Properties
                 }
                 srRead.Close();
 
-                string[] srcStream = src.ReadToEnd().Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] srcLines = src.ReadToEnd().Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
                 src.Close();
 
                 StreamWriter write = new StreamWriter(Path.Combine("localisation", Path.GetFileNameWithoutExtension(str).Replace("_ko", "") + ".yml"), false); //최종본
                 write.Write(Encoding.UTF8.GetChars(new byte[] { 0xEF, 0xBB, 0xBF })); //문서 가장 첫 글자 인코딩방식 UTF-8 변경
 
-                foreach (var item in srcStream)
+                foreach (var item in srcLines)
                 {
                     string line = "";
 
@@ -178,8 +178,8 @@ namespace stellarisYml2Properties
                 foreach (var item in srRead.ReadToEnd().Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     string line = "";
-                    MatchCollection quota = Regex.Matches(item, "\\\"");
-                    if (quota.Count > 2)
+                    MatchCollection quotes = Regex.Matches(item, "\\\"");
+                    if (quotes.Count > 2)
                     {
                         Console.WriteLine(Path.GetFileName(str));
                         Console.WriteLine(item);
@@ -189,7 +189,7 @@ namespace stellarisYml2Properties
                         short cnt = 0;
                         for (int i = 0; i < item.Length; i++)
                         {
-                            if (cnt < quota.Count)
+                            if (cnt < quotes.Count)
                             {
                                 char chr = item[i];
                                 if (chr == '"') //처음나오는 토큰은 큰따옴표로 치환하고 세기 시작
